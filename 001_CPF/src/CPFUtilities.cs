@@ -62,27 +62,26 @@ namespace CPF
 
         public static void setStateNames()
         {
-            // Every label is exactly 16 characters. Labels need not match state names:
-            // ProcessSciData shows as "ProcessErrors" and StandBy as "Exit". sbStateNames must be
-            // longer than the largest State value used.
-            Program.sbStateNames[(int)Program.State.NotRunning] = new StringBuilder("SM Not Running  ");
-            Program.sbStateNames[(int)Program.State.EngineeringTest] = new StringBuilder("Run Engr Test   ");
-            Program.sbStateNames[(int)Program.State.InitializeMission] = new StringBuilder("Init Mission    ");
-            Program.sbStateNames[(int)Program.State.InitializeProfile] = new StringBuilder("Init Profile    ");
-            Program.sbStateNames[(int)Program.State.SOSetBellows] = new StringBuilder("SOSetBellows    ");
+            // Every label is exactly 16 characters. sbStateNames must be longer than the largest
+            // CPFStates value used.
+            Program.sbStateNames[(int)Program.CPFStates.NotRunning] = new StringBuilder("SM Not Running  ");
+            Program.sbStateNames[(int)Program.CPFStates.RunEngrTest] = new StringBuilder("Run Engr Test   ");
+            Program.sbStateNames[(int)Program.CPFStates.InitializeMission] = new StringBuilder("Init Mission    ");
+            Program.sbStateNames[(int)Program.CPFStates.InitializeProfile] = new StringBuilder("Init Profile    ");
+            Program.sbStateNames[(int)Program.CPFStates.SurfaceOpsSetBellows] = new StringBuilder("SOSetBellows    ");
 
-            Program.sbStateNames[(int)Program.State.PreMissionDelay] = new StringBuilder("PreMissionDelay ");
-            Program.sbStateNames[(int)Program.State.SurfaceOps] = new StringBuilder("SurfaceOps      ");
-            Program.sbStateNames[(int)Program.State.ABSetBellows] = new StringBuilder("AB Set Fast     ");
-            Program.sbStateNames[(int)Program.State.ABRetract] = new StringBuilder("AB Retract Slow ");
-            Program.sbStateNames[(int)Program.State.Descend] = new StringBuilder("Descend         ");
-            Program.sbStateNames[(int)Program.State.Anchor] = new StringBuilder("Anchor          ");
-            Program.sbStateNames[(int)Program.State.DeAnchor] = new StringBuilder("DeAnchor        ");
-            Program.sbStateNames[(int)Program.State.Ascend] = new StringBuilder("Ascend          ");
-            Program.sbStateNames[(int)Program.State.Surface] = new StringBuilder("Surface         ");
-            Program.sbStateNames[(int)Program.State.EmergencyAscend] = new StringBuilder("EmergencyAscend ");
-            Program.sbStateNames[(int)Program.State.ProcessSciData] = new StringBuilder("ProcessErrors   ");
-            Program.sbStateNames[(int)Program.State.StandBy] = new StringBuilder("Exit            ");
+            Program.sbStateNames[(int)Program.CPFStates.PreMissionDelay] = new StringBuilder("PreMissionDelay ");
+            Program.sbStateNames[(int)Program.CPFStates.SurfaceOps] = new StringBuilder("SurfaceOps      ");
+            Program.sbStateNames[(int)Program.CPFStates.AutoballastSetBellows] = new StringBuilder("AB Set Fast     ");
+            Program.sbStateNames[(int)Program.CPFStates.AutoballastRetract] = new StringBuilder("AB Retract Slow ");
+            Program.sbStateNames[(int)Program.CPFStates.Descend] = new StringBuilder("Descend         ");
+            Program.sbStateNames[(int)Program.CPFStates.Anchor] = new StringBuilder("Anchor          ");
+            Program.sbStateNames[(int)Program.CPFStates.DeAnchor] = new StringBuilder("DeAnchor        ");
+            Program.sbStateNames[(int)Program.CPFStates.Ascend] = new StringBuilder("Ascend          ");
+            Program.sbStateNames[(int)Program.CPFStates.Surface] = new StringBuilder("Surface         ");
+            Program.sbStateNames[(int)Program.CPFStates.EmergencyAscend] = new StringBuilder("EmergencyAscend ");
+            Program.sbStateNames[(int)Program.CPFStates.ProcessErrors] = new StringBuilder("ProcessErrors   ");
+            Program.sbStateNames[(int)Program.CPFStates.Exit] = new StringBuilder("Exit            ");
         }
 
         public static void divideByZero()

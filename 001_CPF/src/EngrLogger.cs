@@ -18,7 +18,7 @@ namespace CPF
     {
         private const Int32 numFilesToGet = 20;
         private static SDCard sdCard;
-        private static VolumeInfo sdVol;
+        public static VolumeInfo sdVol;
         private static FileStream logFile;
         private static DateTime timeNow;
 
@@ -312,6 +312,8 @@ namespace CPF
                                     sbTemp.Append(UTF8Encoding.UTF8.GetChars((Byte[])values[(valueNum + 1)]));
                                     sbTemp.Replace('\r', ' ');
                                     sbTemp.Replace('\n', ' ');
+                                    // The byte arrays are zero padded; the padding is not text.
+                                    sbTemp.Replace("\0", String.Empty);
                                     sbWrite.Append(sbTemp);
                                 }
                                 else

@@ -10,7 +10,7 @@ namespace CPF
     /// Holds the active mission: descend and ascend depth tables, park sample period and recovery
     /// flag, built in code or loaded from SD.
     /// </summary>
-    public class Mission
+    public class MissionConfigFile
     {
         /// <summary>
         /// Each new value here needs a matching case in createMission, or the tables stay unset.
@@ -25,6 +25,43 @@ namespace CPF
         public static StringBuilder missionFileName = new StringBuilder(128);
         static StringBuilder sbTemp = new StringBuilder(256);
         static MissionClass.FullMission mission60mHoldAt6 = new MissionClass.FullMission();
+
+        /// <summary>
+        /// PlatVel constants in the plain fields, Depth constants in the _Reverse fields.
+        /// </summary>
+        public struct PIDConsts
+        {
+            public double K, Ti, Td, Tf, Tt, B, uLow, uHigh, h;
+            public double K_Reverse, Ti_Reverse, Td_Reverse, Tf_Reverse, Tt_Reverse, B_Reverse, uLow_Reverse, uHigh_Reverse, h_Reverse;
+        }
+        public static PIDConsts platVelDepthPIDConsts = new PIDConsts
+        {
+            K = configFile.KPlatVel, Ti = configFile.TiPlatVel, Td = configFile.TdPlatVel, Tf = configFile.TfPlatVel, Tt = configFile.TtPlatVel,
+            B = configFile.BPlatVel, uLow = configFile.uLowPlatVel, uHigh = configFile.uHighPlatVel, h = configFile.hPlatVel,
+            K_Reverse = configFile.KDepth, Ti_Reverse = configFile.TiDepth, Td_Reverse = configFile.TdDepth, Tf_Reverse = configFile.TfDepth, Tt_Reverse = configFile.TtDepth,
+            B_Reverse = configFile.BDepth, uLow_Reverse = configFile.uLowDepth, uHigh_Reverse = configFile.uHighDepth, h_Reverse = configFile.hDepth
+        };
+
+        // EngrLogger.init logs the tables before Main calls init, so the built-in mission is set here.
+        static MissionConfigFile()
+        {
+            createMission(Missions.mission60mHold8);
+        }
+
+        /// <summary>
+        /// Loads mission.dat from the card when it is there, hands the recovery mode to configFile
+        /// and logs the mission.
+        /// </summary>
+        public static void init()
+        {
+            missionFileName.Clear();
+            missionFileName.Append("mission.dat");
+            if (File.Exists(EngrLogger.sdVol.RootDirectory + @"\" + missionFileName.ToString()))
+                loadMissionFromSD();
+            configFile.RecoveryMode = recoveryMode;
+            upMission();
+        }
+
         public static void createMission(Missions missionNum)
         {
             //descending and ascending use the same "Table" struct, but descend and ascend have their own instances of arrays of this struct.
@@ -145,7 +182,7 @@ namespace CPF
             fileName.Clear();
             fileName.Append(EngrLogger.sdVol.RootDirectory);
             fileName.Append(@"\");
-            fileName.Append(Program.missionFileName);
+            fileName.Append(missionFileName);
             missionFile = new FileStream(fileName.ToString(), FileMode.Open, FileAccess.Read);
             // The whole file is read into one buffer sized from its length, so mission files must
             // fit in memory.

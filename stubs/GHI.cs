@@ -1,0 +1,50 @@
+// Stand-in for the GHI board libraries: the real-time clock (GHI.Processor), the SD card
+// (GHI.IO.Storage) and the GHI.Hardware namespace that some files import.
+using System;
+
+namespace GHI.Processor
+{
+    public static class RealTimeClock
+    {
+        private static TimeSpan offset = TimeSpan.Zero;
+
+        public static DateTime GetDateTime()
+        {
+            return DateTime.Now + offset;
+        }
+
+        public static void SetDateTime(DateTime time)
+        {
+            offset = time - DateTime.Now;
+        }
+    }
+}
+
+namespace GHI.IO.Storage
+{
+    /// <summary>
+    /// The card is the working folder, which is always there: mounting only marks it in use.
+    /// </summary>
+    public class SDCard
+    {
+        public bool IsMounted { get; private set; }
+
+        public void Mount()
+        {
+            IsMounted = true;
+        }
+
+        public void Unmount()
+        {
+            IsMounted = false;
+        }
+    }
+}
+
+namespace GHI.Hardware
+{
+    // The firmware imports this namespace but calls nothing in it.
+    internal static class Namespace
+    {
+    }
+}
