@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -37,33 +38,30 @@ namespace CPF.Tests
                 return reader.ReadToEnd();
         }
 
-        private int sbe41Requests = -1;
+        private Bench.Pty sensor;
 
         /// <summary>
-        /// Starts the SBE41 class on the bench's sensor (COM4 here), once; counts the fp requests.
+        /// When each fp request reached the bench's sensor, in machine time.
         /// </summary>
-        public int StartSBE41()
-        {
-            lock (this)
-            {
-                if (sbe41Requests < 0)
-                {
-                    sbe41Requests = 0;
-                    Bench.Pty sensor = new Bench.Pty("COM4");
-                    Bench.Program.Listen(sensor, '\r', command =>
-                    {
-                        if (command == "fp") Interlocked.Increment(ref sbe41Requests);
-                        Bench.Program.SBE41(sensor, command);
-                    });
-                    SBE41.Init();
-                }
-            }
-            return sbe41Requests;
-        }
+        public readonly List<TimeSpan> FastPressureRequests = new List<TimeSpan>();
 
-        public int SBE41Requests
+        /// <summary>
+        /// Starts the SBE41 class on the bench's sensor (COM4 here), once.
+        /// </summary>
+        public void StartSBE41()
         {
-            get { return sbe41Requests; }
+            lock (FastPressureRequests)
+            {
+                if (sensor != null) return;
+                sensor = new Bench.Pty("COM4");
+                Bench.Program.Listen(sensor, '\r', command =>
+                {
+                    if (command == "fp")
+                        lock (FastPressureRequests) FastPressureRequests.Add(Microsoft.SPOT.Hardware.Utility.GetMachineTime());
+                    Bench.Program.SBE41(sensor, command);
+                });
+                SBE41.Init();
+            }
         }
 
         public void SetBench(string key, string value)

@@ -51,6 +51,23 @@ namespace CPF.Tests
         }
 
         [Fact]
+        public void PressureIsPolledEveryThreeSeconds()
+        {
+            card.StartSBE41();
+            int queued = Program.sQueue.Count;
+            SBE41.startCommandModeTimer();
+            Thread.Sleep(13000);
+            SBE41.stopTimer();
+            TimeSpan[] requests;
+            lock (card.FastPressureRequests) requests = card.FastPressureRequests.ToArray();
+            Assert.InRange(requests.Length, 4, 5);
+            double period = (requests[requests.Length - 1] - requests[0]).TotalSeconds / (requests.Length - 1);
+            Assert.InRange(period, 2.7, 3.3);
+            // One SBE41 record a request.
+            Assert.InRange(Program.sQueue.Count - queued, requests.Length - 1, requests.Length);
+        }
+
+        [Fact]
         public void StuckPressureIsReportedAfterAMinuteOfOneValue()
         {
             for (int i = 0; i < 25; i++)

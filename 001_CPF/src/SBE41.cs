@@ -356,8 +356,8 @@ namespace CPF //Controlled Profiling Float
 
         /// <summary>
         /// A cycle of three states: send fp, then CRLF 1 s later, then idle 0.5 s later. State 2
-        /// sets a 1.5 s period, so a full cycle is about 3 s. Change with due time 0 restarts the
-        /// timer at once, and the period only applies to the calls after that.
+        /// waits 1.5 s, so a full cycle is about 3 s. Each Change gives its wait as the due time,
+        /// so the next step comes after that wait.
         /// </summary>
         private static void commandModeTimerCallback(Object state)
         {
@@ -371,7 +371,7 @@ namespace CPF //Controlled Profiling Float
                 // Only this branch and state 2 obey stopSBE41Timer. Change(-1, -1) disables the
                 // timer.
                 if (stopSBE41Timer) SBE41Timer.Change(-1, -1);
-                else SBE41Timer.Change(0, 10000);
+                else SBE41Timer.Change(10000, 10000);
             }
             else
             {
@@ -380,12 +380,12 @@ namespace CPF //Controlled Profiling Float
                     case 0:
                         sendFastPressure();  //ask for faster press from the sensor
                         timerState = 1;
-                        SBE41Timer.Change(0, 1000);
+                        SBE41Timer.Change(1000, 1000);
                         break;
                     case 1:
                         sendCRLF();  //the response ends in CRLF. Next time, we can read the response.
                         timerState = 2;
-                        SBE41Timer.Change(0, 500);
+                        SBE41Timer.Change(500, 500);
                         break;
                     case 2:
                         // A request in sbe41SamplePTS is turned into onePTSSample here, so the
@@ -398,7 +398,7 @@ namespace CPF //Controlled Profiling Float
                             sbe41SamplePTS = false;
                         }
                         if (stopSBE41Timer) SBE41Timer.Change(-1, -1);
-                        else SBE41Timer.Change(0, 1500);
+                        else SBE41Timer.Change(1500, 1500);
                         break;
                 }
             }
