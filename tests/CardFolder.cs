@@ -46,6 +46,17 @@ namespace CPF.Tests
         public readonly List<TimeSpan> FastPressureRequests = new List<TimeSpan>();
 
         /// <summary>
+        /// A bench device end linked as the port name here; each command it receives, split at
+        /// the terminator, goes to the handler.
+        /// </summary>
+        public Bench.Pty Device(string portName, char? terminator, Action<Bench.Pty, string> handle)
+        {
+            Bench.Pty device = new Bench.Pty(portName);
+            Bench.Program.Listen(device, terminator, command => handle(device, command));
+            return device;
+        }
+
+        /// <summary>
         /// Starts the SBE41 class on the bench's sensor (COM4 here), once.
         /// </summary>
         public void StartSBE41()
@@ -53,12 +64,11 @@ namespace CPF.Tests
             lock (FastPressureRequests)
             {
                 if (sensor != null) return;
-                sensor = new Bench.Pty("COM4");
-                Bench.Program.Listen(sensor, '\r', command =>
+                sensor = Device("COM4", '\r', (device, command) =>
                 {
                     if (command == "fp")
                         lock (FastPressureRequests) FastPressureRequests.Add(Microsoft.SPOT.Hardware.Utility.GetMachineTime());
-                    Bench.Program.SBE41(sensor, command);
+                    Bench.Program.SBE41(device, command);
                 });
                 SBE41.Init();
             }

@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace CPF.Tests
+{
+    /// <summary>
+    /// The built program run as the operators run it: with the bench, in a folder of its own that
+    /// holds bench.txt (and the card's files), commands typed on the console.
+    /// </summary>
+    sealed class FloatRun : IDisposable
+    {
+        public readonly string Folder;
+        private Process bench;
+        private readonly StringBuilder console = new StringBuilder();
+
+        public FloatRun(string missionFile = null)
+        {
+            Folder = Directory.CreateTempSubdirectory("cpf-run").FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "bench.txt"), Path.Combine(Folder, "bench.txt"));
+            if (missionFile != null)
+                File.WriteAllText(Path.Combine(Folder, @"\SD\mission.dat"), missionFile);
+        }
+
+        public FloatRun Run()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Bench.dll"), "dotnet", Path.Combine(AppContext.BaseDirectory, "CPF.dll") })
+                start.ArgumentList.Add(arg);
+            Process process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (console) console.Append(e.Data).Append('\n'); };
+            process.BeginOutputReadLine();
+            bench = process;
+            return this;
+        }
+
+        public void Type(string line)
+        {
+            bench.StandardInput.WriteLine(line);
+            bench.StandardInput.Flush();
+        }
+
+        public void SetBench(string key, string value)
+        {
+            Tools.SetBench(Folder, key, value);
+        }
+
+        /// <summary>
+        /// What the console showed: the bench prints the console port and the motor commands.
+        /// </summary>
+        public string Console
+        {
+            get { lock (console) return console.ToString(); }
+        }
+
+        /// <summary>
+        /// The program's own output, where every log record is printed as it is written.
+        /// </summary>
+        public string Output
+        {
+            get
+            {
+                string path = Path.Combine(Folder, "cpf.out");
+                if (!File.Exists(path)) return "";
+                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (StreamReader reader = new StreamReader(stream))
+                    return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// The engineering log files on the card, oldest first.
+        /// </summary>
+        public string[] LogFiles
+        {
+            get { return Directory.GetFiles(Folder, @"\SD\2*").OrderBy(File.GetCreationTimeUtc).ThenBy(f => f).ToArray(); }
+        }
+
+        /// <summary>
+        /// Waits until the text stands in the program's output after the given position; returns
+        /// the position after it.
+        /// </summary>
+        public int WaitFor(string text, int seconds, int from = 0)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (waited.Elapsed.TotalSeconds < seconds)
+            {
+                int at = Output.IndexOf(text, from, StringComparison.Ordinal);
+                if (at >= 0) return at + text.Length;
+                Assert.False(bench.HasExited, "the program ended before: " + text);
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("not seen in " + seconds + " s: " + text + "\n" + Tail(Output));
+        }
+
+        public int Exit()
+        {
+            Type("$EXIT");
+            Assert.True(bench.WaitForExit(30000), "the program did not end on $EXIT");
+            bench.WaitForExit();
+            return bench.ExitCode;
+        }
+
+        private static string Tail(string text)
+        {
+            return text.Length > 3000 ? text.Substring(text.Length - 3000) : text;
+        }
+
+        public void Dispose()
+        {
+            if (bench != null && !bench.HasExited)
+                bench.Kill(true);
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
