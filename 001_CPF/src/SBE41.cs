@@ -196,9 +196,9 @@ namespace CPF //Controlled Profiling Float
             dt = 3.0;
             // Configure SerialPort
             SBE41Port.ReadTimeout = 5000;
-            // A 20 ms write timeout is shorter than sending a long command at 9600 baud, about 1
-            // ms per byte.
-            SBE41Port.WriteTimeout = 20;
+            // The write timeout leaves room for the longest command at 9600 baud, about 1 ms per
+            // byte; a timeout thrown on the timer thread would end the program.
+            SBE41Port.WriteTimeout = 1000;
 
             // Open the SBE41Port so it may initialize with the SBE41.
             SBE41Port.Open();
