@@ -97,6 +97,24 @@ namespace CPF.Tests
             throw new TimeoutException("not seen in " + seconds + " s: " + text + "\n" + Tail(Output));
         }
 
+        /// <summary>
+        /// From start-up through the surface and autoballast into Descend, as the operators take
+        /// the float: GO at PreMissionDelay and in SurfaceOps, the bellows brought to 50, the
+        /// pressure rising past 0.2. Returns the position after the Descend state entry.
+        /// </summary>
+        public int DescendFromSurface()
+        {
+            int at = WaitFor("PreMissionDelay \tState Entry", 240);
+            Type("$GO");
+            at = WaitFor("SurfaceOps      \tState Entry", 20, at);
+            Type("$GO");
+            at = WaitFor("AB Set Fast     \tState Entry", 90, at);
+            SetBench("adc0", "20770");
+            at = WaitFor("AB Retract Slow \tState Entry", 20, at);
+            SetBench("pressure", "0.5");
+            return WaitFor("Descend         \tState Entry", 30, at);
+        }
+
         public int Exit()
         {
             Type("$EXIT");

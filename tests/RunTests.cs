@@ -72,6 +72,7 @@ namespace CPF.Tests
                 int at = run.WaitFor("PreMissionDelay \tState Entry", 240);
                 run.Type("$GO");
                 at = run.WaitFor("SurfaceOps      \tState Entry", 20, at);
+                run.WaitFor("Optode Message\t\t\t\t\t\t\t\t\t\t\t\tMEASUREMENT 4330", 10, at);
                 at = run.WaitFor("Sent SBDD2", 10, at);
                 at = run.WaitFor("Sent getPUBX", 10, at);
                 at = run.WaitFor("EVK7 GPS Message\t\t\t\t$PUBX,00,", 10, at);

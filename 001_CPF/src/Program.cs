@@ -1068,10 +1068,10 @@ namespace CPF
                             runPVPID = true;
                             startCPModeState = 0;
                         }
-                        // Ascend takes its depth and park time from descendTable but its PV from
-                        // ascendTable, so both tables are indexed by the same depthTableNum.
-                        depthSetPoint = MissionConfigFile.descendTable[depthTableNum].depth;
-                        parkTime = MissionConfigFile.descendTable[depthTableNum].parkTime;
+                        // Ascend takes its depth, park time and PV from ascendTable, indexed by
+                        // depthTableNum.
+                        depthSetPoint = MissionConfigFile.ascendTable[depthTableNum].depth;
+                        parkTime = MissionConfigFile.ascendTable[depthTableNum].parkTime;
                         //start CPMode state machine
                         if (configFile.CPMode)
                         {
