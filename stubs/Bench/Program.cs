@@ -44,9 +44,14 @@ namespace Bench
             using (FileStream output = new FileStream("cpf.out", FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             using (Process program = Process.Start(start))
             {
-                object outputLock = new object();
-                program.OutputDataReceived += (s, e) => { if (e.Data != null) lock (outputLock) { byte[] b = Encoding.UTF8.GetBytes(e.Data + "\n"); output.Write(b, 0, b.Length); output.Flush(); } };
-                program.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (outputLock) { byte[] b = Encoding.UTF8.GetBytes(e.Data + "\n"); output.Write(b, 0, b.Length); output.Flush(); } };
+                DataReceivedEventHandler toFile = (s, e) =>
+                {
+                    if (e.Data == null) return;
+                    byte[] line = Encoding.UTF8.GetBytes(e.Data + "\n");
+                    lock (output) { output.Write(line, 0, line.Length); output.Flush(); }
+                };
+                program.OutputDataReceived += toFile;
+                program.ErrorDataReceived += toFile;
                 program.BeginOutputReadLine();
                 program.BeginErrorReadLine();
 
