@@ -23,20 +23,16 @@ namespace GHI.Processor
 namespace GHI.IO.Storage
 {
     /// <summary>
-    /// The card is the working folder, which is always there: mounting only marks it in use.
+    /// The card is the working folder, which is always there: there is nothing to mount.
     /// </summary>
     public class SDCard
     {
-        public bool IsMounted { get; private set; }
-
         public void Mount()
         {
-            IsMounted = true;
         }
 
         public void Unmount()
         {
-            IsMounted = false;
         }
     }
 }

@@ -28,7 +28,10 @@ namespace Microsoft.SPOT.Hardware
         public enum Pin { GPIO_NONE = -1 }
     }
 
-    public class OutputPort : IDisposable
+    /// <summary>
+    /// A pin driven by the program; nothing here reads it back.
+    /// </summary>
+    public class OutputPort
     {
         private bool state;
 
@@ -42,27 +45,20 @@ namespace Microsoft.SPOT.Hardware
             this.state = state;
         }
 
-        public bool Read()
-        {
-            return state;
-        }
-
         public void Dispose()
         {
         }
     }
 
-    public class I2CDevice : IDisposable
+    public class I2CDevice
     {
         public class Configuration
         {
             public readonly ushort Address;
-            public readonly int ClockRateKhz;
 
             public Configuration(ushort address, int clockRateKhz)
             {
                 Address = address;
-                ClockRateKhz = clockRateKhz;
             }
         }
 
@@ -136,34 +132,25 @@ namespace Microsoft.SPOT.Hardware
             }
             return 0;
         }
-
-        public void Dispose()
-        {
-        }
     }
 
-    public class SPI : IDisposable
+    /// <summary>
+    /// The one SPI part is the CN0254 ADC, whatever the configuration names.
+    /// </summary>
+    public class SPI
     {
         public enum SPI_module { SPI1, SPI2, SPI3, SPI4 }
 
         public class Configuration
         {
-            public readonly Cpu.Pin ChipSelect_Port;
-            public readonly SPI_module SPI_mod;
-
             public Configuration(Cpu.Pin ChipSelect_Port, bool ChipSelect_ActiveState, uint ChipSelect_SetupTime,
                 uint ChipSelect_HoldTime, bool Clock_IdleState, bool Clock_Edge, uint Clock_RateKHz, SPI_module SPI_mod)
             {
-                this.ChipSelect_Port = ChipSelect_Port;
-                this.SPI_mod = SPI_mod;
             }
         }
 
-        public readonly Configuration Config;
-
         public SPI(Configuration config)
         {
-            Config = config;
         }
 
         /// <summary>
@@ -174,10 +161,6 @@ namespace Microsoft.SPOT.Hardware
         {
             int channel = (writeBuffer[0] >> 9) & 7;
             readBuffer[0] = (ushort)Bench.Values.GetInt("adc" + channel);
-        }
-
-        public void Dispose()
-        {
         }
     }
 }
