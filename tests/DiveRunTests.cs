@@ -51,13 +51,14 @@ namespace CPF.Tests
                 run.SetBench("pressure", "1");
                 at = run.WaitFor("Init Profile    \tState Entry", 30, at);
                 run.SetBench("adc0", "18006");
+                int closing = run.WaitFor("Closing old engr log file: ", 30, at);
                 at = run.WaitFor("Opened new engr log file", 30, at);
 
-                string[] logs = run.LogFiles;
-                Assert.Equal(2, logs.Length);
-                string oldLog = File.ReadAllText(logs[0]);
+                Assert.Equal(2, run.LogFiles.Length);
+                string oldLogName = run.Output.Substring(closing).Split('\n')[0];
+                string oldLog = File.ReadAllText(Path.Combine(run.Folder, oldLogName));
                 Assert.Contains("Ascend          \tdepthNum = 2,", oldLog);
-                Assert.Contains("Closing old engr log file: " + Path.GetFileName(logs[0]), oldLog);
+                Assert.EndsWith("Closing old engr log file: " + oldLogName + "\n", oldLog);
 
                 run.Type("$UPENGR");
                 at = run.WaitFor("Uploading Data File", 90, at);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -73,11 +72,11 @@ namespace CPF.Tests
         }
 
         /// <summary>
-        /// The engineering log files on the card, oldest first.
+        /// The engineering log files on the card.
         /// </summary>
         public string[] LogFiles
         {
-            get { return Directory.GetFiles(Folder, @"\SD\2*").OrderBy(File.GetCreationTimeUtc).ThenBy(f => f).ToArray(); }
+            get { return Directory.GetFiles(Folder, @"\SD\2*"); }
         }
 
         /// <summary>
