@@ -47,6 +47,7 @@ namespace CPF.Tests
                 run.SetBench("adc1", "17000");
                 run.Run();
                 int at = run.WaitFor("Battery Bus Voltage below threshold, beginning Emergency Ascend", 90);
+                run.WaitFor("EmergencyAscend \tState Entry", 20, at);
                 // Bellows at 62: extend towards 64..66.
                 run.WaitFor("EmergencyAscend \tdepthNum = -1,,,Extending", 20, at);
                 Assert.Contains("motor: JV=30000;", run.Console);

@@ -1502,6 +1502,7 @@ namespace CPF
                                 Elmo.stopMotor();
                                 runPVPID = false;
                                 EngrLogger.writeToColumns(toDeepError);
+                                stateEntry = true;
                                 CPFStateTimer.Change(
                                     configFile.EATimeout, configFile.timeoutDefaultPeriod);
                                 CPFState = CPFStates.EmergencyAscend;
@@ -1563,6 +1564,7 @@ namespace CPF
                                 Elmo.stopMotor();
                                 runPVPID = false;
                                 EngrLogger.writeToColumns(pressureStuckError);
+                                stateEntry = true;
                                 CPFStateTimer.Change(
                                     configFile.EATimeout, configFile.timeoutDefaultPeriod);
                                 CPFState = CPFStates.EmergencyAscend;
@@ -1677,6 +1679,7 @@ namespace CPF
                                 Elmo.stopMotor();
                                 runPVPID = false;
                                 EngrLogger.writeToColumns(BPError);
+                                stateEntry = true;
                                 CPFStateTimer.Change(
                                     configFile.EATimeout, configFile.timeoutDefaultPeriod);
                                 CPFState = CPFStates.EmergencyAscend;
@@ -1688,6 +1691,7 @@ namespace CPF
                                 Elmo.stopMotor();
                                 runPVPID = false;
                                 EngrLogger.writeToColumns(BBVError);
+                                stateEntry = true;
                                 CPFStateTimer.Change(
                                     configFile.EATimeout, configFile.timeoutDefaultPeriod);
                                 CPFState = CPFStates.EmergencyAscend;
