@@ -33,16 +33,12 @@ namespace Microsoft.SPOT.Hardware
     /// </summary>
     public class OutputPort
     {
-        private bool state;
-
         public OutputPort(Cpu.Pin portId, bool initialState)
         {
-            state = initialState;
         }
 
         public void Write(bool state)
         {
-            this.state = state;
         }
 
         public void Dispose()
