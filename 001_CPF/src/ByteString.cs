@@ -25,7 +25,7 @@ namespace CPF
                 return false;
 
             int i = 0;
-            while (i < lhs.Length && lhs._internalBuffer[i] == rhs._internalBuffer[i])
+            while (i < lhs.Length && lhs._internalBuffer[lhs._head + i] == rhs._internalBuffer[rhs._head + i])
                 i++;
 
             return i == lhs.Length;
@@ -173,7 +173,7 @@ namespace CPF
             // {1, 2}: 17*31+1 = 528, then 528*31+2 = 16370.
             int hash = 17;
             for (int i = 0; i < Length; i++)
-                hash = hash * 31 + _internalBuffer[i];
+                hash = hash * 31 + _internalBuffer[_head + i];
             return hash;
         }
 
@@ -217,7 +217,7 @@ namespace CPF
             CheckCapacity(s.Length);
 
             for (int i = 0; i < s.Length; i++)
-                _internalBuffer[_tail++] = s._internalBuffer[i];
+                _internalBuffer[_tail++] = s._internalBuffer[s._head + i];
 
             return this;
         }
@@ -260,9 +260,9 @@ namespace CPF
 
         private void CheckCapacity(int additionalLength)
         {
-            // The limit is the fixed DefaultCapacity of 512, measured against Length, not the
-            // Capacity property.
-            if (Length + additionalLength > DefaultCapacity)
+            // The limit is the fixed DefaultCapacity of 512, measured against the tail, where the
+            // next byte is written, not the Capacity property.
+            if (_tail + additionalLength > DefaultCapacity)
                 throw new NotEnoughCapacity();
         }
 

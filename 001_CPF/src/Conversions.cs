@@ -56,7 +56,7 @@ namespace CPF
 			} while (remaining != 0);
 
 			int length = offset;
-			dst[dstOffset + offset] = _ZERO;
+			dst[dstOffset + offset] = 0;
 
 			do
 			{

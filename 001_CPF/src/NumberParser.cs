@@ -57,7 +57,7 @@ namespace CPF
 			bool negative = false;
 			bool pastDecimal = false;
 			double result = 0.0;
-			double fraction = 0.1f;
+			double fraction = 0.1;
 			eol = false;
 			successful = true;
 

@@ -310,10 +310,10 @@ namespace CPF
             {
                 toc = Utility.GetMachineTime();
                 timeDiff = toc - tic;
-                // Minutes are left out, so intervals of one minute or more print too small. The
-                // Int32 total overflows after about 24 days.
+                // The Int32 total overflows after about 24 days.
                 elapsedMilliseconds = timeDiff.Days * 24 * 3600 * 1000 +
                                         timeDiff.Hours * 3600 * 1000 +
+                                        timeDiff.Minutes * 60 * 1000 +
                                         timeDiff.Seconds * 1000 +
                                         timeDiff.Milliseconds;
                 Debug.Print("Elapsed time (mSec) = " + elapsedMilliseconds.ToString());

@@ -59,11 +59,11 @@ namespace CPF
 
         public void Write(byte data)
         {
+            // The full check comes before the byte is stored, so a full buffer keeps its unread
+            // data.
+            if (_readPos == (_writePos + 1) % _size) throw new Exception("Buffer full");
             _buffer[_writePos] = data;
             _writePos = (_writePos + 1) % _size;
-            // The byte is stored and the write index advanced before the full check, so the
-            // exception leaves the buffer looking empty and the unread data is lost.
-            if (_readPos == _writePos) throw new Exception("Buffer full");
         }
 
         public byte Peek()

@@ -17,7 +17,7 @@ namespace CPF
         private void dataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             // Only the EOF event is skipped; ordinary character arrivals are drained below.
-            if (e.EventType == SerialData.Chars)
+            if (e.EventType == SerialData.Eof)
                 return;
 
             // BytesToRead is checked again after each read, so bytes that arrive during the loop
@@ -28,9 +28,11 @@ namespace CPF
                 // Each read is capped at the 256-byte scratch buffer; 600 pending bytes take reads
                 // of 256, 256 and 88.
                 int read = _uart.Read(_readBuffer, 0, count > _readBuffer.Length ? _readBuffer.Length : count);
-                // This write happens without locking _input_FIFO, while the reader methods below
-                // all take that lock.
-                _input_FIFO.Write(_readBuffer, 0, read);
+                // Takes the same lock as the reader methods below.
+                lock (_input_FIFO)
+                {
+                    _input_FIFO.Write(_readBuffer, 0, read);
+                }
                 count = _uart.BytesToRead;
             }
         }

@@ -106,7 +106,7 @@ namespace TalmeTor.Diagnostics
 
             // If the field cannot be found, hResult is 0. No case uses 0, so the result is then
             // "UNKNOWN" rather than an exception.
-            uint hResult = (uint)(fi != null ? (int)(uint) fi.GetValue(ex):0);
+            uint hResult = (uint)(fi != null ? (int) fi.GetValue(ex):0);
             // Each case label must be one of the constants above. A new code needs both a constant
             // and a case, or it reports as "UNKNOWN".
             switch (hResult)
