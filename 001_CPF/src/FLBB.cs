@@ -110,13 +110,16 @@ namespace CPF
         }
         public static void sendRunCmd()
         {
-            Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-            Array.Copy(Encoding.UTF8.GetBytes(runCmdHeader), qS.byteArray, runCmdHeader.Length);
-            qS.state = Program.CPFState;
-            qS.qRecordType = StructQueue.QRecordType.FLBB;
-            qS.timeStamp = DateTime.Now;
+            // The receive handler fills the same record, so it is filled under the lock too.
             lock (FLBBLock)
-            { Program.sQueue.Enqueue(qS); }
+            {
+                Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+                Array.Copy(Encoding.UTF8.GetBytes(runCmdHeader), qS.byteArray, runCmdHeader.Length);
+                qS.state = Program.CPFState;
+                qS.qRecordType = StructQueue.QRecordType.FLBB;
+                qS.timeStamp = DateTime.Now;
+                Program.sQueue.Enqueue(qS);
+            }
         }
         /// <summary>
         /// Frames bytes into messages that start with '/' and end with LF; bytes before a '/' are
@@ -138,24 +141,25 @@ namespace CPF
                 for (int i = 0; i < bytesToRead; i++)
                 {
                     messageBytes[messageIndex] = bytesRead[i];
+                    // Slot 0 only waits for the '/'; the LF test and the index step start at slot 1.
                     if (messageIndex == 0)
                     {
                         if (messageBytes[0] == STX)
                             messageIndex++;
                     }
-                    // When slot 0 is not '/', it is tested here for LF and, if not LF, the else
-                    // branch still advances the index.
-                    if (messageBytes[messageIndex] == ETX) //Reached end of message.
+                    else if (messageBytes[messageIndex] == ETX) //Reached end of message.
                     {
-                        qS.timeStamp = DateTime.Now;
-                        qS.state = Program.CPFState;
-                        Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                        // messageIndex - 1 bytes are copied, which drops the trailing bytes before
-                        // LF; for "/ab\n", index is 3 and "/a" is copied.
-                        Array.Copy(messageBytes, qS.byteArray, messageIndex - 1);
-                        qS.qRecordType = StructQueue.QRecordType.FLBB;
                         lock (FLBBLock)
-                        { Program.sQueue.Enqueue(qS); }
+                        {
+                            qS.timeStamp = DateTime.Now;
+                            qS.state = Program.CPFState;
+                            Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+                            // messageIndex - 1 bytes are copied, which drops the byte before the
+                            // LF; for "/ab\r\n", index is 4 and "/ab" is copied.
+                            Array.Copy(messageBytes, qS.byteArray, messageIndex - 1);
+                            qS.qRecordType = StructQueue.QRecordType.FLBB;
+                            Program.sQueue.Enqueue(qS);
+                        }
                         // After a complete message the index and buffer are reset, so the next
                         // message starts again at slot 0.
                         messageNum++;
@@ -170,15 +174,19 @@ namespace CPF
             }
             else
             {
-                Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
-                // This copy starts at offset 0 and overwrites the error header just written.
-                Array.Copy(messageBytes, qS.byteArray, messageIndex - 1);
-                qS.timeStamp = DateTime.Now;
-                qS.state = Program.CPFState;
-                qS.qRecordType = StructQueue.QRecordType.FLBB;
                 lock (FLBBLock)
-                { Program.sQueue.Enqueue(qS); }
+                {
+                    Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+                    Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
+                    // The partial message follows the error header, as much of it as fits.
+                    Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, Math.Min(messageIndex, qS.byteArray.Length - errorHeader.Length));
+                    qS.timeStamp = DateTime.Now;
+                    qS.state = Program.CPFState;
+                    qS.qRecordType = StructQueue.QRecordType.FLBB;
+                    Program.sQueue.Enqueue(qS);
+                }
+                // The overrun message is dropped; the next one starts again at slot 0.
+                messageIndex = 0;
             }
         }
     }
