@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -89,6 +90,32 @@ namespace CPF.Tests
             card.SetBench("adc3", "0");
             Assert.Equal(6.245, CN0254.scanAll()[3], 3);
             card.SetBench("adc3", "32768");
+        }
+
+        [Fact]
+        public void LinesAfterAnOverrunAreStillQueued()
+        {
+            Bench.Pty optode = card.Device("COM6", '\r', (device, command) => { });
+            Bench.Pty gps = card.Device("COM5", '\r', (device, command) => { });
+            Optode.init();
+            EVK7GPS.init();
+            lock (Program.sQueue) while (Program.sQueue.Count > 0) Program.sQueue.Dequeue();
+
+            // Line noise: more bytes without a line feed than a line buffer holds.
+            optode.Write(new string('~', 2100));
+            gps.Write(new string('~', 2100));
+            Thread.Sleep(500);
+            optode.Write("MEASUREMENT 4330 1\r\n");
+            gps.Write("$PUBX,00,1*00\r\n");
+            Thread.Sleep(500);
+            List<string> records = new List<string>();
+            while (Program.sQueue.Count > 0)
+            {
+                StructQueue.qStruct record = Program.sQueue.Dequeue();
+                records.Add(record.qRecordType + " " + Encoding.ASCII.GetString(record.byteArray).TrimEnd('\0'));
+            }
+            Assert.Contains(records, r => r.StartsWith("Optode") && r.EndsWith("MEASUREMENT 4330 1"));
+            Assert.Contains(records, r => r.StartsWith("EVK7") && r.EndsWith("$PUBX,00,1*00\r\n"));
         }
 
         [Fact]

@@ -63,22 +63,23 @@ namespace CPF
             bytesToRead = consolePort.BytesToRead;
             try
             {
-                consolePort.Read(bytesRead, 0, bytesToRead);
+                bytesToRead = consolePort.Read(bytesRead, 0, Math.Min(bytesToRead, bytesRead.Length));
             }
             catch
             {
                 Debug.Print("BT Console Read Exception");
+                bytesToRead = 0;
             }
 
             for (Int32 i = 0; i < bytesToRead; i++)
             {
                 messageBytes[messageIndex] = bytesRead[i];
-                if (messageBytes[messageIndex] == LF)
+                if ((messageBytes[messageIndex] == LF) || (messageIndex >= messageBytes.Length - 1))
                 {
                     qS.timeStamp = DateTime.Now;
                     qS.state = Program.CPFState;
                     Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                    Array.Copy(messageBytes, qS.byteArray, (messageIndex + 1));
+                    Array.Copy(messageBytes, qS.byteArray, Math.Min(messageIndex + 1, qS.byteArray.Length));
                     qS.qRecordType = StructQueue.QRecordType.BTConsole;
 
                     lock (BTLock)

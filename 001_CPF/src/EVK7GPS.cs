@@ -31,7 +31,7 @@ namespace CPF
         public static void init()
         {
             // Each queued record holds up to 512 bytes, including its line feed; a longer sentence
-            // throws on the copy.
+            // is cut there.
             qS.byteArray = new Byte[512];
             evk7Port.ReadTimeout = 5000;
             evk7Port.Open();
@@ -55,26 +55,27 @@ namespace CPF
             bytesToRead = evk7Port.BytesToRead;
             try
             {
-                // On a read exception the loop still processes bytesToRead bytes of whatever the
-                // buffer already holds.
-                evk7Port.Read(bytesRead, 0, bytesToRead);
+                // Only the bytes read are processed, at most a buffer's worth; the rest raise a
+                // later event.
+                bytesToRead = evk7Port.Read(bytesRead, 0, Math.Min(bytesToRead, bytesRead.Length));
             }
             catch
             {
                 Debug.Print("EVK7 GPS Read Exception");
+                bytesToRead = 0;
             }
 
             for (Int32 i = 0; i < bytesToRead; i++)
             {
-                // messageIndex only returns to zero on a line feed, so more than 2048 bytes
-                // without one runs past the end of messageBytes.
                 messageBytes[messageIndex] = bytesRead[i];
-                if (messageBytes[messageIndex] == LF)
+                // A line ends at LF, or when messageBytes is full, so 2048 bytes without a line
+                // feed are flushed rather than run past its end.
+                if ((messageBytes[messageIndex] == LF) || (messageIndex >= messageBytes.Length - 1))
                 {
                     qS.timeStamp = DateTime.Now;
                     qS.state = Program.CPFState;
                     Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                    Array.Copy(messageBytes, qS.byteArray, (messageIndex + 1));
+                    Array.Copy(messageBytes, qS.byteArray, Math.Min(messageIndex + 1, qS.byteArray.Length));
                     qS.qRecordType = StructQueue.QRecordType.EVK7;
 
                     lock (evk7Lock)

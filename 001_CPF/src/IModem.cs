@@ -178,6 +178,7 @@ namespace CPF
             catch
             {
                 Debug.Print("Iridium Modem Read Exception");
+                bytesToRead = 0;
             }
 
             // messageIndex survives between events, so a reply split across several reads is

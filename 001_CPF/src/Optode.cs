@@ -84,18 +84,18 @@ namespace CPF
 
 		public static void doSample()
 		{
-			Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-			// The header record is queued before the command is sent, so it comes before the reply
-			// lines in the queue.
-			Array.Copy(System.Text.Encoding.UTF8.GetBytes(doSampleHeader), qS.byteArray, doSampleHeader.Length);
-			//	queue header message to hold sample output
-			qS.state = Program.CPFState;
-			qS.qRecordType = StructQueue.QRecordType.Optode;
-			qS.timeStamp = DateTime.Now;
-			// Enqueues happen on this thread and in the DataReceived event, so every enqueue goes
-			// through optodeLock.
+			// The record is filled and enqueued on this thread and in the DataReceived event, so
+			// both go through optodeLock.
 			lock (optodeLock)
 			{
+				Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+				// The header record is queued before the command is sent, so it comes before the
+				// reply lines in the queue.
+				Array.Copy(System.Text.Encoding.UTF8.GetBytes(doSampleHeader), qS.byteArray, doSampleHeader.Length);
+				//	queue header message to hold sample output
+				qS.state = Program.CPFState;
+				qS.qRecordType = StructQueue.QRecordType.Optode;
+				qS.timeStamp = DateTime.Now;
 				Program.sQueue.Enqueue(qS);
 			}
 			wakeUp();
@@ -117,6 +117,8 @@ namespace CPF
 
 		public static void getAllWithRead()
 		{
+			// The port is read here, so the DataReceived handler is off until the dump has ended.
+			optodePort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(optodeDataReceived);
 			optodePort.DiscardInBuffer();
 			optodePort.DiscardOutBuffer();
 			Array.Clear(txBytes, 0, txBytes.Length);
@@ -140,11 +142,12 @@ namespace CPF
 					numPortBytes = getAllPortBytes.Length;
 				try
 				{
-					optodePort.Read(getAllPortBytes, 0, numPortBytes);
+					numPortBytes = optodePort.Read(getAllPortBytes, 0, numPortBytes);
 				}
 				catch
 				{
 					Debug.Print("Optode Port Get All Read Exception");
+					numPortBytes = 0;
 				}
 
 				for (int ii = 0; ii < numPortBytes; ii++)
@@ -182,6 +185,8 @@ namespace CPF
 			// Drops whatever followed the '#' line.
 			optodePort.DiscardInBuffer();
 			optodePort.DiscardOutBuffer();
+			messageIndex = 0;
+			optodePort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(optodeDataReceived);
 		}
 
 		/// <summary>
@@ -203,24 +208,25 @@ namespace CPF
 			{
 				try
 				{
-					optodePort.Read(portBytes, 0, numPortBytes);
+					numPortBytes = optodePort.Read(portBytes, 0, numPortBytes);
 				}
 				catch
 				{
 					Debug.Print("Optode Port Read Exception");
+					numPortBytes = 0;
 				}
 
 				for (int ii = 0; ii < numPortBytes; ii++)
 				{
 					if (portBytes[ii] == LF) // newline
 					{
-						Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-						Array.Copy(messageBytes, qS.byteArray, lineLength(messageIndex, qS.byteArray.Length));
-						qS.timeStamp = DateTime.Now;
-						qS.state = Program.CPFState;
-						qS.qRecordType = StructQueue.QRecordType.Optode;
 						lock (optodeLock)
 						{
+							Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+							Array.Copy(messageBytes, qS.byteArray, lineLength(messageIndex, qS.byteArray.Length));
+							qS.timeStamp = DateTime.Now;
+							qS.state = Program.CPFState;
+							qS.qRecordType = StructQueue.QRecordType.Optode;
 							Program.sQueue.Enqueue(qS);
 						}
 						
@@ -237,17 +243,21 @@ namespace CPF
 			else // buffer overflow
 			{
 				ErrorHandler.incrOptodeEHErrors();
-				Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-				Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
-				Array.Copy(messageBytes, qS.byteArray, lineLength(messageIndex, qS.byteArray.Length)); // take some good data with the error message
-				qS.timeStamp = DateTime.Now;
-				qS.state = Program.CPFState;
-				qS.qRecordType = StructQueue.QRecordType.Optode;
-
 				lock (optodeLock)
 				{
+					Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+					Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
+					Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, lineLength(messageIndex, qS.byteArray.Length - errorHeader.Length)); // take some good data with the error message
+					qS.timeStamp = DateTime.Now;
+					qS.state = Program.CPFState;
+					qS.qRecordType = StructQueue.QRecordType.Optode;
+
 					Program.sQueue.Enqueue(qS);
 				}
+				// The pending bytes are read and dropped with the partial line, so the next line
+				// starts afresh.
+				optodePort.Read(portBytes, 0, Math.Min(numPortBytes, portBytes.Length));
+				messageIndex = 0;
 			}
 		}
 	}

@@ -96,8 +96,7 @@ namespace CPF //Controlled Profiling Float
 
         private static byte ETX = LF; //0x0A;
         /// <summary>
-        /// The DataReceived handler reads into this buffer. More than 2048 pending bytes would
-        /// exceed it, and Read would throw.
+        /// The DataReceived handler reads into this buffer, at most 2048 bytes at a time.
         /// </summary>
         private static byte[] bytesRead = new byte[2048];
         /// <summary>
@@ -498,37 +497,38 @@ namespace CPF //Controlled Profiling Float
             bytesToRead = SBE41Port.BytesToRead;
             try
             {
-                // If Read throws, the loop below still copies bytesToRead bytes, and those bytes
-                // may be stale data from a previous read.
-                SBE41Port.Read(bytesRead, 0, bytesToRead);
+                // Only the bytes read are processed, at most a buffer's worth; the rest raise a
+                // later event.
+                bytesToRead = SBE41Port.Read(bytesRead, 0, Math.Min(bytesToRead, bytesRead.Length));
             }
             catch
             {
                 Debug.Print("SBE41 Read Exception");
+                bytesToRead = 0;
             }
 
             for (int i = 0; i < bytesToRead; i++)
             {
-                // A line longer than 2048 bytes without an LF runs past messageBytes and throws.
                 messageBytes[messageIndex] = bytesRead[i];
-                if (messageBytes[messageIndex] == LF)
+                // A line ends at LF, or when messageBytes is full, so 2048 bytes without an LF
+                // are flushed rather than run past its end.
+                if ((messageBytes[messageIndex] == LF) || (messageIndex >= messageBytes.Length - 1))
                 {
                     //Reached end of message put message in queue
                     //Get timestamp, copy message read into byte array, copy state, and enqueue in structqueue
-                    qS.timeStamp = DateTime.Now;
-                    qS.state = Program.CPFState;
-                    Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                    // Copies the line including its LF. A line over 512 bytes makes Array.Copy
-                    // throw.
-                    Array.Copy(messageBytes, qS.byteArray, messageIndex + 1);
-
-                    //Set record type to SBE41
-                    qS.qRecordType = StructQueue.QRecordType.SBE41;
-                    // qS is one shared struct. Enqueue stores a copy of the struct, but byteArray
-                    // is a reference, so every queued entry shares the same bytes unless the queue
-                    // copies them.
+                    // qS is one shared struct, which parsePOnly fills too, so it is filled under
+                    // the lock. Enqueue stores a copy of the struct, but byteArray is a reference,
+                    // so every queued entry shares the same bytes unless the queue copies them.
                     lock (SBE41Lock)
                     {
+                        qS.timeStamp = DateTime.Now;
+                        qS.state = Program.CPFState;
+                        Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+                        // Copies the line including its LF, cut at the record's 512 bytes.
+                        Array.Copy(messageBytes, qS.byteArray, Math.Min(messageIndex + 1, qS.byteArray.Length));
+
+                        //Set record type to SBE41
+                        qS.qRecordType = StructQueue.QRecordType.SBE41;
                         Program.sQueue.Enqueue(qS);
                     }
                     messageNum++;
@@ -618,16 +618,16 @@ namespace CPF //Controlled Profiling Float
                 ErrorHandler.incrParsePOnlyErrors();
 
                 //Put Error message in Queue - Message was constructed in constructor
-                qS.timeStamp = DateTime.Now;
-                qS.state = Program.CPFState;
-                Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                 // Parse failures are logged to the shared queue as an SBE41 record with fixed
-                // text, using the same shared qS as the receive handler.
-                Array.Copy(Encoding.UTF8.GetBytes(sbParsePOnlyErrorMsg.ToString()), qS.byteArray, sbParsePOnlyErrorMsg.Length);
-                //Set record type to SBE41
-                qS.qRecordType = StructQueue.QRecordType.SBE41;
+                // text, using the same shared qS as the receive handler, under the same lock.
                 lock (SBE41Lock)
                 {
+                    qS.timeStamp = DateTime.Now;
+                    qS.state = Program.CPFState;
+                    Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+                    Array.Copy(Encoding.UTF8.GetBytes(sbParsePOnlyErrorMsg.ToString()), qS.byteArray, sbParsePOnlyErrorMsg.Length);
+                    //Set record type to SBE41
+                    qS.qRecordType = StructQueue.QRecordType.SBE41;
                     Program.sQueue.Enqueue(qS);
                 }
 
