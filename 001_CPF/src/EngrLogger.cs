@@ -312,8 +312,6 @@ namespace CPF
                                     sbTemp.Append(UTF8Encoding.UTF8.GetChars((Byte[])values[(valueNum + 1)]));
                                     sbTemp.Replace('\r', ' ');
                                     sbTemp.Replace('\n', ' ');
-                                    // The byte arrays are zero padded; the padding is not text.
-                                    sbTemp.Replace("\0", String.Empty);
                                     sbWrite.Append(sbTemp);
                                 }
                                 else
@@ -324,22 +322,23 @@ namespace CPF
                         sbWrite.Append(token);
                     }
                 }
-                // Line breaks are turned into zero bytes so that the first zero marks the end of
-                // the text to write.
-                sbWrite.Replace('\r', '\0');
-                sbWrite.Replace('\n', '\0');
+                // Line breaks inside the record become spaces and zero bytes (such as the padding of
+                // the byte array columns) are dropped, so the record stays one line and the first
+                // zero marks its end.
+                sbWrite.Replace('\r', ' ');
+                sbWrite.Replace('\n', ' ');
+                sbWrite.Replace("\0", String.Empty);
 
 
                 Debug.Print(sbWrite.ToString());
 
-                // The line ending is added after the zero replacement so it survives into the
-                // file.
+                // The line ending is added after the replacement so it survives into the file.
                 sbWrite.AppendLine();
 
                 // Clearing the buffer makes the first zero byte after the copy mark the record's
                 // end. A record longer than 4096 bytes overflows the buffer.
                 Array.Clear(writeArray, 0, writeArray.Length);
-                Array.Copy(UTF8Encoding.UTF8.GetBytes(sbWrite.ToString()), writeArray, sbWrite.Length);
+                UTF8Encoding.UTF8.GetBytes(sbWrite.ToString(), 0, sbWrite.Length, writeArray, 0);
                 // Only the bytes before the first zero are written, so a record never writes the
                 // unused tail of the buffer.
                 logFile.Write(writeArray, 0, Array.IndexOf(writeArray, (Byte)0));

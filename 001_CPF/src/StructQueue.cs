@@ -64,6 +64,7 @@ namespace CPF
             // All qDepth records get a fixed qRecordWidth buffer up front, for example 8192 x 512
             // bytes of payload, so enqueues allocate nothing.
             for (int i = 0; i < qDepth; i++) queue[i].byteArray = new byte[qRecordWidth];
+            qS.byteArray = new byte[qRecordWidth];
         }
 
         public int Count
@@ -90,18 +91,19 @@ namespace CPF
                 Array.Copy(Encoding.UTF8.GetBytes(sbEnqueueErrorMsg.ToString()), qS.byteArray, sbEnqueueErrorMsg.Length);
                 qS.qRecordType = StructQueue.QRecordType.StructQueue;
                 
-                // On overflow the error record goes through Program.sQueue, so when that is this
-                // instance, a full queue meets the full branch again.
+                // On overflow the error record goes through Program.sQueue, which is this queue:
+                // the oldest record makes room for it, so the full branch is not met again.
                 lock (StructQueueLock)
                     {
+                        Dequeue();
                         Program.sQueue.Enqueue(qS);
                     }
             }
             else
             {
-                // errorCode and returnCode are not copied, so dequeued records carry the slot's
-                // earlier values for those fields.
                 queue[head].qRecordType = inStruct.qRecordType;
+                queue[head].errorCode = inStruct.errorCode;
+                queue[head].returnCode = inStruct.returnCode;
                 queue[head].timeStamp = inStruct.timeStamp;
                 queue[head].state = inStruct.state;
                 // Incoming byteArray must be no longer than qRecordWidth; bytes past its length
