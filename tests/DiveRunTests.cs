@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -10,11 +11,29 @@ namespace CPF.Tests
         internal const string Mission = @"{
   ""recoveryMode"": true,
   ""samplePeriod"": ""00:00:10"",
-  ""descendTable"": [ { ""depth"": 10, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:20"" } ],
-  ""ascendTable"": [ { ""depth"": 8, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:00"" },
+  ""descendTable"": [ { ""depth"": 10, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:20"" },
+                      { ""depth"": 12, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:10"" } ],
+  ""ascendTable"": [ { ""depth"": 8, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:10"" },
+                     { ""depth"": 6, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:10"" },
                      { ""depth"": 4, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:00"" },
                      { ""depth"": 0, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:00"" } ]
 }";
+
+        /// <summary>
+        /// The float bobs a few tenths about the depth, so that it is not taken to lie on the
+        /// seabed, until the park period there has ended. Returns the position after its end.
+        /// </summary>
+        private static int ParkAt(FloatRun run, double depth, int at)
+        {
+            for (int i = 0; ; i++)
+            {
+                int end = run.Output.IndexOf("Exiting Park Period", at, StringComparison.Ordinal);
+                if (end >= 0) return end;
+                Assert.True(i < 40, "no end of park at " + depth);
+                run.SetBench("pressure", (depth + (i % 2 == 0 ? -0.3 : 0.3)).ToString(CultureInfo.InvariantCulture));
+                Thread.Sleep(3000);
+            }
+        }
 
         [Fact]
         public void OneDiveFromSurfaceToTheNextProfile()
@@ -23,19 +42,15 @@ namespace CPF.Tests
             {
                 int at = run.DescendFromSurface();
 
-                // Down to the park depth, then bobbing a few tenths about it, so that the float
-                // is not taken to lie on the seabed.
+                // Down to the park depth, park there, then the second park row, deeper.
                 foreach (string pressure in new[] { "2", "4", "6", "8" })
                 {
                     run.SetBench("pressure", pressure);
                     Thread.Sleep(3000);
                 }
-                for (int i = 0; !run.Output.Contains("Exiting Park Period"); i++)
-                {
-                    Assert.True(i < 40, "no end of park");
-                    run.SetBench("pressure", i % 2 == 0 ? "9.7" : "10.3");
-                    Thread.Sleep(3000);
-                }
+                int parked = ParkAt(run, 10, at);
+                int secondParked = ParkAt(run, 12, parked + 1);
+                Assert.Contains("Descend         \tStarting park period = 00:00:10", run.Output.Substring(parked, secondParked - parked));
                 string descent = run.Output.Substring(at);
                 Assert.Contains("Descend         \tVel PID Values", descent);
                 Assert.Contains("Starting park period = 00:00:20", descent);
@@ -44,10 +59,14 @@ namespace CPF.Tests
 
                 at = run.WaitFor("Ascend          \tState Entry", 20, at);
                 at = run.WaitFor("CP Profile should be started", 60, at);
-                run.SetBench("pressure", "7");
-                at = run.WaitFor("Ascend          \tdepthNum = 1,", 20, at);
+                // Two park rows on the way up, each with its own park period.
+                run.SetBench("pressure", "8");
+                at = run.WaitFor("Ascend          \tdepthNum = 1,", 40, at);
+                run.SetBench("pressure", "6");
+                at = run.WaitFor("Ascend          \tStarting park period = 00:00:10", 20, at);
+                at = run.WaitFor("Ascend          \tdepthNum = 2,", 30, at);
                 run.SetBench("pressure", "3");
-                at = run.WaitFor("Ascend          \tdepthNum = 2,", 20, at);
+                at = run.WaitFor("Ascend          \tdepthNum = 3,", 20, at);
                 run.SetBench("pressure", "1");
                 at = run.WaitFor("Init Profile    \tState Entry", 30, at);
                 run.SetBench("adc0", "18006");
@@ -57,7 +76,7 @@ namespace CPF.Tests
                 Assert.Equal(2, run.LogFiles.Length);
                 string oldLogName = run.Output.Substring(closing).Split('\n')[0];
                 string oldLog = File.ReadAllText(Path.Combine(run.Folder, oldLogName));
-                Assert.Contains("Ascend          \tdepthNum = 2,", oldLog);
+                Assert.Contains("Ascend          \tdepthNum = 3,", oldLog);
                 Assert.EndsWith("Closing old engr log file: " + oldLogName + "\n", oldLog);
 
                 run.Type("$UPENGR");
@@ -71,10 +90,18 @@ namespace CPF.Tests
 
     public class SeabedRunTests
     {
+        // The ascend table ends above the surface, at 4 dbar.
+        private const string Mission = @"{
+  ""recoveryMode"": true,
+  ""samplePeriod"": ""00:00:10"",
+  ""descendTable"": [ { ""depth"": 10, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:20"" } ],
+  ""ascendTable"": [ { ""depth"": 4, ""PV"": 0.1, ""sampleList"": 7, ""parkTime"": ""00:00:00"" } ]
+}";
+
         [Fact]
         public void SteadyPressureInDescendAnchorsThenTheFloatLiftsOff()
         {
-            using (FloatRun run = new FloatRun(DiveRunTests.Mission).Run())
+            using (FloatRun run = new FloatRun(Mission).Run())
             {
                 int at = run.DescendFromSurface();
                 // On the seabed at 5 dbar, short of the park depth: the pressure holds still.
@@ -90,7 +117,9 @@ namespace CPF.Tests
                     run.SetBench("pressure", pressure);
                     Thread.Sleep(3000);
                 }
-                run.WaitFor("Ascend          \tState Entry", 20, at);
+                at = run.WaitFor("Ascend          \tState Entry", 20, at);
+                // Above its last row the ascend table has ended: on to the next profile.
+                run.WaitFor("Init Profile    \tState Entry", 60, at);
                 Assert.Equal(0, run.Exit());
             }
         }

@@ -184,13 +184,20 @@ namespace CPF
             fileName.Append(@"\");
             fileName.Append(missionFileName);
             missionFile = new FileStream(fileName.ToString(), FileMode.Open, FileAccess.Read);
-            // The whole file is read into one buffer sized from its length, so mission files must
-            // fit in memory.
-            int fileLength = (int)missionFile.Length;
-            byte[] readBytes = new byte[fileLength];
-            missionFile.Read(readBytes, 0, fileLength);
-            MissionClass.FullMission newMission = (MissionClass.FullMission)Reflection.Deserialize(readBytes, typeof(MissionClass.FullMission));
-            missionFile.Close();
+            MissionClass.FullMission newMission;
+            try
+            {
+                // The whole file is read into one buffer sized from its length, so mission files
+                // must fit in memory.
+                int fileLength = (int)missionFile.Length;
+                byte[] readBytes = new byte[fileLength];
+                missionFile.Read(readBytes, 0, fileLength);
+                newMission = (MissionClass.FullMission)Reflection.Deserialize(readBytes, typeof(MissionClass.FullMission));
+            }
+            finally
+            {
+                missionFile.Close();
+            }
             recoveryMode = newMission.recoveryMode;
             // Only minutes and seconds are kept; any hours or days in the stored period are
             // dropped.

@@ -978,7 +978,8 @@ namespace CPF
                                 sbAD_escendStateName.Append(sbAD_escendNameInBand);
                                 // The park clock starts the first time the float enters the inner
                                 // band; leaving the band and coming back does not restart it,
-                                // because gotParkSample stays set.
+                                // because gotParkSample stays set until the row's park time has
+                                // run out.
                                 if (!gotParkSample)
                                 {
                                     mtParkStartTime = Utility.GetMachineTime();
@@ -1004,6 +1005,7 @@ namespace CPF
                                     if ((mtTimeNow - mtParkStartTime) >= parkTime)
                                     {
                                         depthTableNum++;
+                                        gotParkSample = false;
                                         EngrLogger.writeToColumns(EPP);
                                     }
                                 }
@@ -1066,7 +1068,9 @@ namespace CPF
                             BuoyancyControl.resetPVPID();
                             PVSetPoint = 0.0;
                             runPVPID = true;
-                            startCPModeState = 0;
+                            // Without CP mode there is no profile to start: ascent control runs
+                            // at once.
+                            startCPModeState = configFile.CPMode ? 0 : -1;
                         }
                         // Ascend takes its depth, park time and PV from ascendTable, indexed by
                         // depthTableNum.
@@ -1189,6 +1193,7 @@ namespace CPF
                                         if ((mtTimeNow - mtParkStartTime) >= parkTime)
                                         {
                                             depthTableNum++;
+                                            gotParkSample = false;
                                             EngrLogger.writeToColumns(EPP);
                                         }
                                     }
@@ -1210,8 +1215,8 @@ namespace CPF
                                 }
                             }
 
-                            //Transit state (Surface Approach)
-                            if (pressure < 1.5)
+                            //Transit state (Surface Approach), or the end of the ascend table
+                            if (pressure < 1.5 || depthTableNum >= MissionConfigFile.ascendTable.Length)
                             {
                                 BTConsole.BTSend = true;
                                 MovingState = MovingStates.exitAscend;
@@ -1709,7 +1714,7 @@ namespace CPF
                         EngrLogger.writeToColumns(
                             EngrLogger.ColumnNums.dateTime, timeNow,
                             EngrLogger.ColumnNums.state, CPFState,
-                            EngrLogger.ColumnNums.comment, DefaultHeader);
+                            EngrLogger.ColumnNums.comment, sbTemp);
                         break;
                 }
             }
