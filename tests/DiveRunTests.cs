@@ -90,7 +90,7 @@ namespace CPF.Tests
 
     public class SeabedRunTests
     {
-        // The ascend table ends above the surface, at 4 dbar.
+        // The ascend table ends short of the surface, at 4 dbar.
         private const string Mission = @"{
   ""recoveryMode"": true,
   ""samplePeriod"": ""00:00:10"",
