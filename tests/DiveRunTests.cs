@@ -21,7 +21,8 @@ namespace CPF.Tests
 
         /// <summary>
         /// The float bobs a few tenths about the depth, so that it is not taken to lie on the
-        /// seabed, until the park period there has ended. Returns the position after its end.
+        /// seabed, until the park period there has ended. Returns where its end stands in the
+        /// program's output.
         /// </summary>
         private static int ParkAt(FloatRun run, double depth, int at)
         {
@@ -118,7 +119,8 @@ namespace CPF.Tests
                     Thread.Sleep(3000);
                 }
                 at = run.WaitFor("Ascend          \tState Entry", 20, at);
-                // Above its last row the ascend table has ended: on to the next profile.
+                // Risen past the table's last row, at 4 dbar, the ascent ends: on to the next
+                // profile.
                 run.WaitFor("Init Profile    \tState Entry", 60, at);
                 Assert.Equal(0, run.Exit());
             }
