@@ -156,8 +156,8 @@ namespace CPF
         //Extend/Retract PID control values
         private static double PVSetPoint = 0.0;
         private static double depthSetPoint = 0.0;
-        private static double IB = 0.75;
-        private static double OB = 2.0;
+        private static double IB = configFile.IB;
+        private static double OB = configFile.OB;
 
         //Pressure at start of anchor period
         private static double initialAnchorPressure = double.NaN;
@@ -272,8 +272,8 @@ namespace CPF
             PTH.initPTH();
             // The ADC timer starts before the mission config loads; CN0254 records that arrive
             // meanwhile are not checked because the state is still NotRunning.
-            ADCTimer = new Timer(ADCTimerCallback, null, 0, 3000);
-            PTHTimer = new Timer(PTHTimerCallback, null, 0, 300000);
+            ADCTimer = new Timer(ADCTimerCallback, null, 0, configFile.ADCSamplePeriod);
+            PTHTimer = new Timer(PTHTimerCallback, null, 0, configFile.PTHSamplePeriod);
 
             //Initialize Mission Properties
             sbTemp.Clear();
@@ -540,14 +540,14 @@ namespace CPF
                         {
                             if (!Elmo.retracting)
                             {
-                                Elmo.retractBellows(40000);
+                                Elmo.retractBellows(configFile.SOSetBellowsJV);
                             }
                         }
                         else if (bellowsPosition < 61.5)
                         {
                             if (!Elmo.extending)
                             {
-                                Elmo.extendBellows(40000);
+                                Elmo.extendBellows(configFile.SOSetBellowsJV);
                             }
                         }
                         else if (bellowsPosition <= 62.5 && bellowsPosition >= 61.5)
@@ -833,14 +833,14 @@ namespace CPF
                         {
                             if (!Elmo.retracting)
                             {
-                                Elmo.retractBellows(20000);
+                                Elmo.retractBellows(configFile.ABSetBellowsJV);
                             }
                         }
                         else if (bellowsPosition < 49.5)
                         {
                             if (!Elmo.extending)
                             {
-                                Elmo.extendBellows(20000);
+                                Elmo.extendBellows(configFile.ABSetBellowsJV);
                             }
                         }
                         else
@@ -872,11 +872,11 @@ namespace CPF
                         {
                             basicStateEntry();
                             ABRetractThresholdCount = 0;
-                            Elmo.retractBellows(5000);
+                            Elmo.retractBellows(configFile.ABRetractJV);
                         }
                         // Three consecutive readings of at least 0.2 confirm the float is sinking;
                         // a single low reading resets the count.
-                        if (pressure >= 0.2)
+                        if (pressure >= configFile.ABDepthThreshold)
                             ABRetractThresholdCount++;
                         else
                             ABRetractThresholdCount = 0;
@@ -921,8 +921,8 @@ namespace CPF
                             gotParkSample = false;
                             BuoyancyControl.resetPVPID();
                             runPVPID = true;
-                            IB = 0.75;
-                            OB = 2.0;
+                            IB = configFile.IB;
+                            OB = configFile.OB;
                             sbAD_escendStateName.Clear();
                             sbAD_escendStateName.Append(sbAD_escendNameNone);
                             MovingState = MovingStates.transit;
@@ -965,7 +965,7 @@ namespace CPF
                             }
                             else if (pressure > depthSetPoint - OB && pressure < depthSetPoint - IB)
                             {
-                                PVSetPoint = -1.0 * Math.Abs(0.02);
+                                PVSetPoint = -1.0 * Math.Abs(configFile.approachVel);
                                 runPVPID = true;
                                 sbAD_escendStateName.Clear();
                                 sbAD_escendStateName.Append(sbAD_escendNameDownSlow);
@@ -1013,7 +1013,7 @@ namespace CPF
                             //Ascend states
                             else if (pressure > depthSetPoint + IB && pressure < depthSetPoint + OB)
                             {
-                                PVSetPoint = Math.Abs(0.02);
+                                PVSetPoint = Math.Abs(configFile.approachVel);
                                 runPVPID = true;
                                 sbAD_escendStateName.Clear();
                                 sbAD_escendStateName.Append(sbAD_escendNameUpSlow);
@@ -1062,8 +1062,8 @@ namespace CPF
                             basicStateEntry();
                             sbTemp.Clear();
                             depthTableNum = 0;
-                            IB = 0.75;
-                            OB = 2.0;
+                            IB = configFile.IB;
+                            OB = configFile.OB;
                             gotParkSample = false;
                             BuoyancyControl.resetPVPID();
                             PVSetPoint = 0.0;
@@ -1160,7 +1160,7 @@ namespace CPF
                                 }
                                 else if (pressure > depthSetPoint - OB && pressure < depthSetPoint - IB)
                                 {
-                                    PVSetPoint = -1.0 * Math.Abs(0.02);
+                                    PVSetPoint = -1.0 * Math.Abs(configFile.approachVel);
                                     runPVPID = true;
                                     sbAD_escendStateName.Clear();
                                     sbAD_escendStateName.Append(sbAD_escendNameDownSlow);
@@ -1201,7 +1201,7 @@ namespace CPF
                                 //Ascend states
                                 else if (pressure > depthSetPoint + IB && pressure < depthSetPoint + OB)
                                 {
-                                    PVSetPoint = Math.Abs(0.02);
+                                    PVSetPoint = Math.Abs(configFile.approachVel);
                                     runPVPID = true;
                                     sbAD_escendStateName.Clear();
                                     sbAD_escendStateName.Append(sbAD_escendNameUpSlow);
@@ -1233,7 +1233,7 @@ namespace CPF
                                     SBE41.stopSBE41Timer = false;
                                     // The SBE41 timer restarts so pressure keeps arriving at the
                                     // surface; the stuck-pressure and depth checks rely on it.
-                                    SBE41.restartTimer(500, 3000);
+                                    SBE41.restartTimer(500, configFile.SBE41SamplePeriod);
                                 }
                                 runPVPID = false;
                                 stateEntry = true;
@@ -1258,7 +1258,7 @@ namespace CPF
                                     Thread.Sleep(1000);
                                     //Restart to continue sampling at fast rate in case SBE is needed for emergency recovery
                                     SBE41.stopSBE41Timer = false;
-                                    SBE41.restartTimer(500, 3000);
+                                    SBE41.restartTimer(500, configFile.SBE41SamplePeriod);
                                 }
                                 runPVPID = false;
                                 stateEntry = true;
@@ -1302,7 +1302,7 @@ namespace CPF
                             CPFState = CPFStates.DeAnchor;
                         }
                         //Pressure rose past threshold, abort anchor
-                        if ((pressure - initialAnchorPressure) >= 1.0)
+                        if ((pressure - initialAnchorPressure) >= configFile.exitAnchorPressureThreshold)
                         {
                             stateEntry = false;
                             stateTimedout = false;
@@ -1324,11 +1324,11 @@ namespace CPF
                         if (stateEntry)
                         {
                             basicStateEntry();
-                            Elmo.extendBellows(10000);
+                            Elmo.extendBellows(configFile.deanchorJV);
                         }
                         // De-anchoring stops once the filtered velocity reaches 0.02, which is
                         // taken as the float having lifted off.
-                        if (lpfResults.LPFVel >= 0.02)
+                        if (lpfResults.LPFVel >= configFile.deanchorVelocityThreshold)
                         {
                             Elmo.stopMotor();
                             stateEntry = true;
@@ -1369,12 +1369,12 @@ namespace CPF
                         if (bellowsPosition < 64.0)
                         {
                             if (!Elmo.extending)
-                                Elmo.extendBellows(30000);
+                                Elmo.extendBellows(configFile.EAJV);
                         }
                         else if (bellowsPosition > 66.0)
                         {
                             if (!Elmo.retracting)
-                                Elmo.retractBellows(30000);
+                                Elmo.retractBellows(configFile.EAJV);
                         }
                         else
                         {
@@ -1419,7 +1419,7 @@ namespace CPF
                     processStructQ();
                 // The 3 s sleep sets the state machine pace; all timeouts and depth checks are
                 // sampled at this rate, and sensor records wait in the queue until the next pass.
-                Thread.Sleep(3000);
+                Thread.Sleep(configFile.SMSleepPeriod);
             }
             /* ***********************************************************************
              * End of Main While Loop
@@ -1502,7 +1502,7 @@ namespace CPF
                             // The depth limit tests the filtered pressure, not the raw sample, so
                             // a single spike does not trigger EmergencyAscend but a sustained
                             // reading over 120 does.
-                            if (lpfResults.LPFPressure > 120.0)
+                            if (lpfResults.LPFPressure > configFile.maxPressure)
                             {
                                 Elmo.stopMotor();
                                 runPVPID = false;
@@ -1518,14 +1518,14 @@ namespace CPF
                             // cannot be taken for the seabed.
                             if (CPFState == CPFStates.Descend)
                             {
-                                if (pressure > 2.0)
+                                if (pressure > configFile.anchorPressureMinimum)
                                 {
-                                    if (lpfResults.pressureVariance < 0.010)
+                                    if (lpfResults.pressureVariance < configFile.anchorPressureVarianceLimit)
                                     {
                                         anchorPressureCount++;
                                         // Four consecutive low-variance samples are needed; one
                                         // noisy sample in between resets the count to zero.
-                                        if (anchorPressureCount >= 4)
+                                        if (anchorPressureCount >= configFile.anchorPressureCountThreshold)
                                         {
                                             EngrLogger.writeToColumns(BottomDetect);
                                             Elmo.stopMotor();
@@ -1654,11 +1654,11 @@ namespace CPF
                         // Linear scaling of ADC channel 0 volts to bellows position; for example
                         // 3.0 V gives 3.0 * 22.8125 - 2.28125 = 66.16, which is inside the 64-66
                         // emergency window's upper edge check (above 66.0, so it retracts).
-                        bellowsPosition = CN0254Volts[0] * 22.8125 - 2.28125;  //from BenchVoltages - Position worksheet 15-4 volts
-                        batteryBusVolts = CN0254Volts[1] * 8.87 + 0.0;
-                        batteryBusAmps = CN0254Volts[2] * 1.667 + 0.0;
-                        amps12V = CN0254Volts[3] * 2.5 + 0.0;
-                        amps33V = CN0254Volts[4] * 2.5 + 0.0;
+                        bellowsPosition = CN0254Volts[0] * configFile.cn0254CH0Scale + configFile.cn0254CH0Offset;  //from BenchVoltages - Position worksheet 15-4 volts
+                        batteryBusVolts = CN0254Volts[1] * configFile.cn0254CH1Scale + configFile.cn0254CH1Offset;
+                        batteryBusAmps = CN0254Volts[2] * configFile.cn0254CH2Scale + configFile.cn0254CH2Offset;
+                        amps12V = CN0254Volts[3] * configFile.cn0254CH3Scale + configFile.cn0254CH3Offset;
+                        amps33V = CN0254Volts[4] * configFile.cn0254CH4Scale + configFile.cn0254CH4Offset;
                         if (verbosityLevel > 2)
                         {
                             EngrLogger.writeToColumns(
@@ -1679,7 +1679,7 @@ namespace CPF
                             // Position limits 26..71 bracket every set point used by the states
                             // (50, 62, 65); leaving this range from any state except
                             // EmergencyAscend or NotRunning forces an emergency ascent.
-                            if (bellowsPosition > 71 || bellowsPosition < 26)
+                            if (bellowsPosition > configFile.maxBellowsPosition || bellowsPosition < configFile.minBellowsPosition)
                             {
                                 Elmo.stopMotor();
                                 runPVPID = false;
@@ -1691,7 +1691,7 @@ namespace CPF
                             }
                             // Bus voltage below 28 V also forces EmergencyAscend. At 8.87 V per
                             // ADC volt, that is about 3.16 V on channel 1.
-                            if (batteryBusVolts < 28)
+                            if (batteryBusVolts < configFile.minBatteryBusVolts)
                             {
                                 Elmo.stopMotor();
                                 runPVPID = false;

@@ -177,7 +177,7 @@ namespace CPF //Controlled Profiling Float
             Array.Clear(bytesRead, 0, bytesRead.Length);
             Array.Clear(startProfileCommandBytes, 0, startProfileCommandBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(startProfileCommand.ToString()), startProfileCommandBytes, startProfileCommand.Length);
-            pcutoff.Append(1.ToString());
+            pcutoff.Append(configFile.cpPressureCutoff.ToString());
             pcutoff.Append("\r");
             #endregion initialize_convenient_globals
 
@@ -242,7 +242,7 @@ namespace CPF //Controlled Profiling Float
 
                 // command SBE41 every 3 sec
 
-            SBE41Timer = new Timer(commandModeTimerCallback, null, 500, 3000);
+            SBE41Timer = new Timer(commandModeTimerCallback, null, 500, configFile.SBE41SamplePeriod);
         }
 
         /// <summary>
