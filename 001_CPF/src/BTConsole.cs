@@ -28,7 +28,7 @@ namespace CPF
 
         public static void OpenConsolePort()
         {
-            qS.byteArray = new Byte[512];
+            qS.byteArray = new Byte[StructQueue.qRecordWidth];
             consolePort.ReadTimeout = 5000;
             consolePort.Open();
             consolePort.DiscardInBuffer();

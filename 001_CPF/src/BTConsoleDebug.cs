@@ -20,7 +20,7 @@ namespace CPF
         {
             // The queue record buffer is created here, so uploadDataFile must not run before
             // OpenConsolePort.
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
         }
         public override void detachEventHandler()
         { }

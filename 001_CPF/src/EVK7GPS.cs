@@ -32,7 +32,7 @@ namespace CPF
         {
             // Each queued record holds up to 512 bytes, including its line feed; a longer sentence
             // is cut there.
-            qS.byteArray = new Byte[512];
+            qS.byteArray = new Byte[StructQueue.qRecordWidth];
             evk7Port.ReadTimeout = 5000;
             evk7Port.Open();
             evk7Port.DiscardInBuffer();

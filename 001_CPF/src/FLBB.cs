@@ -45,7 +45,7 @@ namespace CPF
         /// </summary>
         public static void init()
         {
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
             sendStopCmd();
             System.Threading.Thread.Sleep(1000);
             sendPktCmd(configFile.flbbPkt);

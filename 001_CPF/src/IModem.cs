@@ -61,7 +61,7 @@ namespace CPF
             Array.Clear(bytesRead, 0, bytesRead.Length);
             // qS is a struct reused for every queued record. Its 512-byte array caps how much of
             // one reply line is stored.
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
             iModemPort.ReadTimeout = 5000;
             iModemPort.Open();
             iModemPort.DiscardInBuffer();

@@ -13,7 +13,7 @@ namespace CPF
 
         public static void init()
         {
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace CPF
 
 		public static void init()
 		{
-			qS.byteArray = new byte[512 * 1];
+			qS.byteArray = new byte[StructQueue.qRecordWidth];
 			optodePort.ReadTimeout = 5000;
 			optodePort.Open();
 			optodePort.DiscardInBuffer();

@@ -80,7 +80,7 @@ namespace CPF
         public static void initPTH()
         {
             // Configure QS
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
 
             // initialize LPS331
             pthI2C.Config = configP;

@@ -206,12 +206,12 @@ namespace CPF
 
         //ADCQStruct event and variables
         private static StructQueue.qStruct ADCQStruct = new StructQueue.qStruct
-            { qRecordType = StructQueue.QRecordType.CN0254, byteArray = new byte[512] };
+            { qRecordType = StructQueue.QRecordType.CN0254, byteArray = new byte[StructQueue.qRecordWidth] };
         private static object ADCTimerLock = new object();
 
         //PTHQStruct event and variables
         private static StructQueue.qStruct PTHQStruct = new StructQueue.qStruct
-            { qRecordType = StructQueue.QRecordType.PTH, byteArray = new byte[512] };
+            { qRecordType = StructQueue.QRecordType.PTH, byteArray = new byte[StructQueue.qRecordWidth] };
         private static object PTHTimerLock = new object();
         private static PTH.PTHData pthData;
 

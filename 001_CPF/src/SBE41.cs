@@ -182,7 +182,7 @@ namespace CPF //Controlled Profiling Float
             #endregion initialize_convenient_globals
 
             // Configure QS
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
 
             // The control lines are set before the port opens, so the sensor is already in command
             // mode when the first CRLF is sent.
