@@ -91,7 +91,7 @@ namespace CPF
                         // Converts counts to volts, then shifts and scales by -4.99, which inverts
                         // the sign. Example: 0 counts gives (-0.0000064 - 1.251586) * -4.99 ≈
                         // 6.245 V, and 32768 counts gives about 0.0078 V.
-                        Volt = (3.81476E-5 * (double)rxData[0] - 6.35783E-6);
+                        Volt = (3.81476E-5 * rxData[0] - 6.35783E-6);
                         Volt = (Volt - 1.251586) * (-4.99);
                         voltAccum += Volt;
                         shortAccum += rxData[0];

@@ -45,7 +45,7 @@ namespace CPF
         static byte[] TXBytes = new byte[16];
         static int TXBytesLength = 0;
         public static bool motorStopped = false;
-        static byte LF = (byte)10;
+        static byte LF = 10;
         /// <summary>
         /// STX holds the line feed byte, 10.
         /// </summary>

@@ -148,9 +148,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID K = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.K).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.K.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.K_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.K_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -158,9 +158,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Ti = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Ti).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Ti.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Ti_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Ti_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -168,9 +168,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Td = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Td).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Td.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Td_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Td_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -178,9 +178,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Tf = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Tf).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Tf.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Tf_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Tf_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -188,9 +188,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Tt = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Tt).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Tt.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.Tt_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.Tt_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -198,9 +198,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID B = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.B).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.B.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.B_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.B_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -208,9 +208,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID uLow = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.uLow).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.uLow.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.uLow_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.uLow_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);
@@ -218,9 +218,9 @@ namespace CPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID uHigh = ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.uHigh).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.uHigh.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(((Double)MissionConfigFile.platVelDepthPIDConsts.uHigh_Reverse).ToString());
+            sbTemp.Append(MissionConfigFile.platVelDepthPIDConsts.uHigh_Reverse.ToString());
             lock (loggerLock)
             {
                 writeToColumns(sbTemp);

@@ -123,7 +123,7 @@ namespace CPF
             // text arrives.
             Thread.Sleep(2000);
             sbTemp.Clear();
-            sbTemp.Append(UTF8Encoding.UTF8.GetChars((byte[])inBytes));
+            sbTemp.Append(UTF8Encoding.UTF8.GetChars(inBytes));
 
             Debug.Print(DateTime.Now.ToString() + " Sending:" + sbTemp.ToString());
             iModemPort.Write(inBytes, 0, Array.IndexOf(inBytes, (byte)0x00));

@@ -102,7 +102,7 @@ namespace CPF
 			// Gives the sensor time to wake before the sample command arrives.
 			System.Threading.Thread.Sleep(500);
 			Array.Clear(txBytes, 0, txBytes.Length);
-			Array.Copy(System.Text.Encoding.UTF8.GetBytes(doSampleCmd.ToString()), txBytes, doSampleCmd.Length);
+			Array.Copy(System.Text.Encoding.UTF8.GetBytes(doSampleCmd), txBytes, doSampleCmd.Length);
 			optodePort.Write(txBytes, 0, doSampleCmd.Length);
 
 			//  now handled by DataReceived event
@@ -122,7 +122,7 @@ namespace CPF
 			optodePort.DiscardInBuffer();
 			optodePort.DiscardOutBuffer();
 			Array.Clear(txBytes, 0, txBytes.Length);
-			Array.Copy(System.Text.Encoding.UTF8.GetBytes(getAllCmd.ToString()), txBytes, getAllCmd.Length);
+			Array.Copy(System.Text.Encoding.UTF8.GetBytes(getAllCmd), txBytes, getAllCmd.Length);
 			optodePort.Write(txBytes, 0, getAllCmd.Length);
 			// Lets the dump start arriving before polling begins.
 			System.Threading.Thread.Sleep(1000);

@@ -1455,33 +1455,30 @@ namespace CPF
                         byteArrayLength = Array.IndexOf(qStructure.byteArray, (byte)0);
                         //valid SBE41 data string is between this length, shorter then this and
                         //SBE gets stuck in a loop sending the same old message until reset
-                        if ((qStructure.byteArray[0] == (byte)(32)) &&
+                        if ((qStructure.byteArray[0] == 32) &&
                             (byteArrayLength <= 10) && (byteArrayLength >= 8))
                         {
                             pressure = SBE41.parsePOnly(qStructure.byteArray);
                             lpfResults = SBE41.LPFPressure(pressure);
                             if (runPVPID)
                             {
-                                if (runPVPID)
-                                {
-                                    pidLogValues = BuoyancyControl.PIDPlatformVelocity(
-                                        PVSetPoint, lpfResults.diffVel);
+                                pidLogValues = BuoyancyControl.PIDPlatformVelocity(
+                                    PVSetPoint, lpfResults.diffVel);
 
-                                    if (verbosityLevel > 2)
-                                    {
-                                        EngrLogger.writeToColumns(
-                                            EngrLogger.ColumnNums.dateTime, qStructure.timeStamp,
-                                            EngrLogger.ColumnNums.state, qStructure.state,
-                                            EngrLogger.ColumnNums.comment, velPIDHeader,
-                                            EngrLogger.ColumnNums.PID_setPoint, pidLogValues.setPoint,
-                                            EngrLogger.ColumnNums.PID_PV, pidLogValues.PV,
-                                            EngrLogger.ColumnNums.PID_y1, pidLogValues.y1,
-                                            EngrLogger.ColumnNums.PID_y2, pidLogValues.y2,
-                                            EngrLogger.ColumnNums.PID_I, pidLogValues.I,
-                                            EngrLogger.ColumnNums.PID_v, pidLogValues.v,
-                                            EngrLogger.ColumnNums.PID_u, pidLogValues.u,
-                                            EngrLogger.ColumnNums.PID_uCPS, pidLogValues.uCPS);
-                                    }
+                                if (verbosityLevel > 2)
+                                {
+                                    EngrLogger.writeToColumns(
+                                        EngrLogger.ColumnNums.dateTime, qStructure.timeStamp,
+                                        EngrLogger.ColumnNums.state, qStructure.state,
+                                        EngrLogger.ColumnNums.comment, velPIDHeader,
+                                        EngrLogger.ColumnNums.PID_setPoint, pidLogValues.setPoint,
+                                        EngrLogger.ColumnNums.PID_PV, pidLogValues.PV,
+                                        EngrLogger.ColumnNums.PID_y1, pidLogValues.y1,
+                                        EngrLogger.ColumnNums.PID_y2, pidLogValues.y2,
+                                        EngrLogger.ColumnNums.PID_I, pidLogValues.I,
+                                        EngrLogger.ColumnNums.PID_v, pidLogValues.v,
+                                        EngrLogger.ColumnNums.PID_u, pidLogValues.u,
+                                        EngrLogger.ColumnNums.PID_uCPS, pidLogValues.uCPS);
                                 }
                             }
 
@@ -1550,8 +1547,6 @@ namespace CPF
                         else
                         {
                             EngrLogger.writeToColumns(
-                                EngrLogger.ColumnNums.dateTime, qStructure.timeStamp,
-                                EngrLogger.ColumnNums.state, qStructure.state,
                                 EngrLogger.ColumnNums.dateTime, qStructure.timeStamp,
                                 EngrLogger.ColumnNums.state, qStructure.state,
                                 EngrLogger.ColumnNums.comment, unParsedSBE41Header,
