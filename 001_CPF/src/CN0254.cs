@@ -77,16 +77,16 @@ namespace CPF
 
                 // The first couple of reads are bogus and need to be discarded.
                 // Then the next couple of reads throw away may be out of date.
-                // So lets start by averaging numAverages+numBogusChannels of readings.
-                for (int j = 0; j < (numAverages + numBogusChannels); j++)
+                // So lets start by averaging numAverages+numBogusReads of readings.
+                for (int j = 0; j < (numAverages + numBogusReads); j++)
                 {
 
                     // Write and read 16 bits
-                    CN2054spi.WriteRead(txData, rxData);
+                    CN0254spi.WriteRead(txData, rxData);
 
 
                     // Now look at the output we averaged it 10 times to be safe
-                    if (j > numBogusChannels - 1)
+                    if (j > numBogusReads - 1)
                     {
                         // Converts counts to volts, then shifts and scales by -4.99, which inverts
                         // the sign. Example: 0 counts gives (-0.0000064 - 1.251586) * -4.99 ≈
@@ -116,7 +116,7 @@ namespace CPF
         /// flag true, 100 kHz on SPI2. The port opens when the class is first used.
         /// </summary>
         private static Microsoft.SPOT.Hardware.SPI.Configuration CN0254Config = new Microsoft.SPOT.Hardware.SPI.Configuration((Microsoft.SPOT.Hardware.Cpu.Pin)93, false, 0, 0, false, true, 100, Microsoft.SPOT.Hardware.SPI.SPI_module.SPI2);
-        private static Microsoft.SPOT.Hardware.SPI CN2054spi = new Microsoft.SPOT.Hardware.SPI(CN0254Config);
+        private static Microsoft.SPOT.Hardware.SPI CN0254spi = new Microsoft.SPOT.Hardware.SPI(CN0254Config);
 
         private static ushort[] txData = new ushort[1];
         private static ushort[] rxData = new ushort[1];
@@ -125,7 +125,7 @@ namespace CPF
         private static int[] rxShort = new int[8];
         private static double voltAccum = 0.0;
         private static int shortAccum = 0;
-        private static int numBogusChannels = 2;
+        private static int numBogusReads = 2;
         private static int numAverages = 10;
         /// <summary>
         /// startCh + numChannels must not exceed 8, the size of configWord, voltage and rxShort.

@@ -135,8 +135,8 @@ namespace CPF
         /// </summary>
         private static LPS331Data ReadLPS331()
         {
-            Int32 ipBytes10Data = 0;
-            Int16 ipBytes11Data = 0;
+            Int32 pressureCounts = 0;
+            Int16 temperatureCounts = 0;
             
             {
                 // configure pthI2C for LPS331
@@ -169,7 +169,7 @@ namespace CPF
                 xActions2Bytes[0] = I2CDevice.CreateWriteTransaction(readIPXL);
                 xActions2Bytes[1] = I2CDevice.CreateReadTransaction(I2CReturnByte1);
                 pthI2C.Execute(xActions2Bytes, 1000);
-                ipBytes10Data = I2CReturnByte1[0];
+                pressureCounts = I2CReturnByte1[0];
                 Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
 
@@ -178,16 +178,16 @@ namespace CPF
                 pthI2C.Execute(xActions2Bytes, 1000);
                 // Builds a 24-bit unsigned count from the XL, L and H bytes, each shifted into
                 // place.
-                ipBytes10Data = ipBytes10Data + (I2CReturnByte1[0] << 8);
+                pressureCounts = pressureCounts + (I2CReturnByte1[0] << 8);
                 Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
 
                 xActions2Bytes[0] = I2CDevice.CreateWriteTransaction(readIPH);
                 xActions2Bytes[1] = I2CDevice.CreateReadTransaction(I2CReturnByte1);
                 pthI2C.Execute(xActions2Bytes, 1000);
-                ipBytes10Data = ipBytes10Data + (I2CReturnByte1[0] << 16);
+                pressureCounts = pressureCounts + (I2CReturnByte1[0] << 16);
                 // Worked example: a count of 4,153,344 divided by 4096 gives 1014.0 mbar.
-                lpsData.pressure = ipBytes10Data / 4096.0;     //4096 counts per millibar
+                lpsData.pressure = pressureCounts / 4096.0;     //4096 counts per millibar
                 Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
 
@@ -198,7 +198,7 @@ namespace CPF
                 pthI2C.Execute(xActions2Bytes, 1000);
                 // The temperature low byte is stored as 0 to 255 without sign extension. The high
                 // byte added below supplies the sign.
-                ipBytes11Data = I2CReturnByte1[0];
+                temperatureCounts = I2CReturnByte1[0];
                 Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
 
@@ -207,10 +207,10 @@ namespace CPF
                 pthI2C.Execute(xActions2Bytes, 1000);
                 // A high byte of 128 or more becomes a negative 16-bit value through the Int16
                 // cast, which makes this a two's-complement reading.
-                ipBytes11Data = (Int16)(ipBytes11Data + I2CReturnByte1[0] * 256);
+                temperatureCounts = (Int16)(temperatureCounts + I2CReturnByte1[0] * 256);
 
                 // Adjust for offset (in degrees Celsius) 
-                lpsData.temperature = (42.5 + ipBytes11Data / 480.0); //480 counts per degree Celsius. See specification for correction factor by locality
+                lpsData.temperature = (42.5 + temperatureCounts / 480.0); //480 counts per degree Celsius. See specification for correction factor by locality
                 InternalPressureReadCount++;
 
                 //return LPS331Results
