@@ -6,7 +6,7 @@ using Xunit;
 namespace CPF.Tests
 {
     /// <summary>
-    /// The state machine's jobs through the built program and the bench. Each class runs beside
+    /// The state machine, run through the built program and the bench. Each class runs beside
     /// the others; the program's timeouts are real seconds.
     /// </summary>
     public class StartUpRunTests
