@@ -82,8 +82,7 @@ namespace CPF.Tests
 
                 run.Type("$UPENGR");
                 at = run.WaitFor("Uploading Data File", 90, at);
-                Thread.Sleep(2000);
-                Assert.Contains(oldLog.Replace("\r", ""), run.Console.Replace("\r", ""));
+                run.WaitForConsole(oldLog.Replace("\r", ""), 30);
                 Assert.Equal(0, run.Exit());
             }
         }
@@ -111,7 +110,7 @@ namespace CPF.Tests
                 at = run.WaitFor("Anchor          \tState Entry", 10, at);
                 at = run.WaitFor("Starting anchor period = 00:00:20", 10, at);
                 at = run.WaitFor("DeAnchor        \tState Entry", 40, at);
-                Assert.Contains("motor: JV=10000;", run.Console);
+                run.WaitForConsole("motor: JV=10000;", 20);
                 // Extending lifts the float: the pressure falls.
                 foreach (string pressure in new[] { "4.8", "4.5", "4.2", "3.9" })
                 {

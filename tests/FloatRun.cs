@@ -97,6 +97,21 @@ namespace CPF.Tests
         }
 
         /// <summary>
+        /// Waits until the text stands on the console; what the bench prints comes later than the
+        /// program's own log record of it.
+        /// </summary>
+        public void WaitForConsole(string text, int seconds)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (!Console.Contains(text, StringComparison.Ordinal))
+            {
+                if (waited.Elapsed.TotalSeconds >= seconds)
+                    throw new TimeoutException("not seen on the console in " + seconds + " s: " + text + "\n" + Tail(Console));
+                Thread.Sleep(500);
+            }
+        }
+
+        /// <summary>
         /// From start-up through the surface and autoballast into Descend, as the operators take
         /// the float: GO at PreMissionDelay and in SurfaceOps, the bellows brought to 50, the
         /// pressure rising past 0.2. Returns the position after the Descend state entry.

@@ -50,7 +50,7 @@ namespace CPF.Tests
                 run.WaitFor("EmergencyAscend \tState Entry", 20, at);
                 // Bellows at 62: extend towards 64..66.
                 run.WaitFor("EmergencyAscend \tdepthNum = -1,,,Extending", 20, at);
-                Assert.Contains("motor: JV=30000;", run.Console);
+                run.WaitForConsole("motor: JV=30000;", 20);
                 run.SetBench("adc1", "15043");
                 run.SetBench("adc0", "17316");
                 at = run.WaitFor("Exiting Emergency Ascend State", 30, at);
